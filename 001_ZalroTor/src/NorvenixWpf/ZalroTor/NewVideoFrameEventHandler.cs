@@ -1,0 +1,4 @@
+namespace ZalroTor
+{
+    public delegate void NewVideoFrameEventHandler(NewVideoFrameEventArgs eventArgs);
+}

@@ -1,0 +1,8 @@
+namespace ZalroTor.Events
+{
+    /// <summary>
+    /// an event handler for NewAudioInFrame.
+    /// </summary>
+    public delegate void NewAudioFrameEventHandler(NewAudioFrameEventArgs e);
+
+}

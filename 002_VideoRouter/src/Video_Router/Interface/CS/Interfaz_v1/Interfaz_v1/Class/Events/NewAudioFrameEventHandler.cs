@@ -1,0 +1,4 @@
+namespace Interfaz_v1.Class.Events
+{
+    public delegate void NewAudioFrameEventHandler(NewAudioFrameEventArgs e);
+}
