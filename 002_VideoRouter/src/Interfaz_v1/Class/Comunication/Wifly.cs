@@ -106,7 +106,7 @@ namespace Interfaz_v1.Class.Comunication
             try
             {
                 Send_client = new UdpClient();
-                Send_client.Client.BeginConnect(Wifly_ip.ToString(), Wifly_port, new AsyncCallback(ConnectCallback), Send_client);
+                ConnectCallback(Send_client.Client.BeginConnect(Wifly_ip.ToString(), Wifly_port, null, Send_client));
 
             }
             catch (Exception)
