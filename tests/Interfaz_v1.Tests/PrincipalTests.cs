@@ -1,0 +1,74 @@
+using System;
+using System.Drawing;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Interfaz_v1.Class.Events;
+using Xunit;
+
+namespace Interfaz_v1.Tests
+{
+    /// <summary>
+    /// The main window as Program builds it (needs a display).
+    /// </summary>
+    public class PrincipalTests
+    {
+        private static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+        }
+
+        private static void Pump(int milliseconds)
+        {
+            DateTime limit = DateTime.Now.AddMilliseconds(milliseconds);
+            while (DateTime.Now < limit)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        [Fact]
+        public void Gaze_on_a_direction_panel_turns_it_red_and_gaze_leaving_turns_it_green()
+        {
+            Environment.CurrentDirectory = StandIn.Folder;
+            using (Principal principal = new Principal())
+            {
+                Control up = Field<Control>(principal, "Up_panel");
+                principal.Show();
+                Pump(500);
+
+                Cursor.Position = up.PointToScreen(new Point(up.Width / 2, up.Height / 2));
+                Pump(800);
+                Assert.Equal(Field<Color>(principal, "red"), up.BackColor);
+
+                // Un punto fuera de los paneles, las figuras y el boton de Start
+                Cursor.Position = principal.PointToScreen(new Point(principal.Width / 5, principal.Height / 4));
+                Pump(300);
+                Assert.Equal(Field<Color>(principal, "green"), up.BackColor);
+
+                principal.Close();
+            }
+        }
+
+        [Fact]
+        public void Battery_picture_follows_the_reading_at_its_bounds()
+        {
+            Environment.CurrentDirectory = StandIn.Folder;
+            using (Principal principal = new Principal())
+            {
+                PictureBox battery = Field<PictureBox>(principal, "figBat_box");
+                MethodInfo response = typeof(Class.Comunication.Wifly).GetMethod("OnBatteryResponseEvent", BindingFlags.Instance | BindingFlags.NonPublic);
+
+                // 4.5 V = 921.6, 4 V = 819.2
+                string[] readings = { "922", "921", "820", "819" };
+                string[] pictures = { "battery_complete", "battery_low", "battery_low", "battery_critical" };
+                for (int i = 0; i < readings.Length; i++)
+                {
+                    response.Invoke(principal.Car, new object[] { new BatteryEventArgs(readings[i]) });
+                    Assert.Same(Field<Image>(principal, pictures[i]), battery.Image);
+                }
+            }
+        }
+    }
+}
