@@ -52,6 +52,32 @@ namespace Interfaz_v1.Tests
         }
 
         [Fact]
+        public void Start_with_no_car_nor_camera_shows_both_failures_in_Loading()
+        {
+            Environment.CurrentDirectory = StandIn.Folder;
+            using (Principal principal = new Principal())
+            {
+                principal.Show();
+                Pump(500);
+                Field<Button>(principal, "Start_button").PerformClick();
+
+                Form loading = Field<Form>(principal, "LoadForm");
+                Label wifly = Field<Label>(loading, "wifly_connect_label");
+                Label camera = Field<Label>(loading, "cam_connect_label");
+                for (int i = 0; i < 150 && camera.Text != "Camera... No Founded"; i++)
+                    Pump(100);
+
+                Assert.Equal("Wifly... No Connected", wifly.Text);
+                Assert.Equal("Camera... No Founded", camera.Text);
+                // Shown from the UI thread, whose messages paint it
+                Assert.True(camera.Visible);
+                Assert.False(camera.InvokeRequired);
+
+                principal.Close();
+            }
+        }
+
+        [Fact]
         public void Battery_picture_follows_the_reading_at_its_bounds()
         {
             Environment.CurrentDirectory = StandIn.Folder;
