@@ -290,14 +290,15 @@ namespace NorvenixCamera
             }
             Console.WriteLine("camera: stream");
 
-            new Thread(Talk_receive) { IsBackground = true }.Start(stream);
+            Thread talk = new Thread(Talk_receive) { IsBackground = true };
+            talk.Start(stream);
 
             byte[] audio = Audio_file != null ? File.ReadAllBytes(Audio_file) : new byte[0];
             int audio_offset = 0;
             int frame = 0;
 
-            // 40 ms por trama de audio (320 muestras a 8 kHz), 5 imagenes por segundo
-            for (int tick = 0; ; tick++)
+            // 40 ms por trama de audio (320 muestras a 8 kHz), 5 imagenes por segundo, hasta que el programa cierre
+            for (int tick = 0; talk.IsAlive; tick++)
             {
                 if (session.Audio && audio.Length >= 160)
                 {
