@@ -209,8 +209,7 @@ namespace NorvenixCamera
                         case 4:
                         case 8:
                         case 11:
-                            string[] names = { "video start", "audio start", "talk start" };
-                            string name = names[packet.Item2 == 4 ? 0 : packet.Item2 == 8 ? 1 : 2];
+                            string name = packet.Item2 == 4 ? "video start" : packet.Item2 == 8 ? "audio start" : "talk start";
                             if (!verified)
                             {
                                 Console.WriteLine("camera: " + name + " refused");
