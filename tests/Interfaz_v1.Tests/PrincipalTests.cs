@@ -78,6 +78,40 @@ namespace Interfaz_v1.Tests
         }
 
         [Fact]
+        public void Start_with_the_camera_and_no_car_closes_Loading_and_brings_video()
+        {
+            // El host de pruebas no termina con una excepcion de un hilo, como el programa: se anota
+            object unhandled = null;
+            UnhandledExceptionEventHandler handler = (s, e) => unhandled = e.ExceptionObject;
+            AppDomain.CurrentDomain.UnhandledException += handler;
+            using (StandIn stand_in = new StandIn("NorvenixCamera.exe", "admin 1234 frame1.jpg"))
+            using (Principal principal = new Principal())
+            {
+                principal.Show();
+                Pump(500);
+                Field<Button>(principal, "Start_button").PerformClick();
+
+                Form loading = Field<Form>(principal, "LoadForm");
+                Label wifly = Field<Label>(loading, "wifly_connect_label");
+                Label camera = Field<Label>(loading, "cam_connect_label");
+                PictureBox video = Field<PictureBox>(principal, "Video_box");
+                Image no_video = Field<Image>(principal, "cam_no_vanish");
+                for (int i = 0; i < 300 && (loading.Visible || video.Image == no_video); i++)
+                    Pump(100);
+
+                Assert.Equal("Wifly... No Connected", wifly.Text);
+                Assert.Equal("Camera... Connected", camera.Text);
+                Assert.False(loading.Visible);
+                Assert.NotSame(no_video, video.Image);
+
+                principal.Close();
+                stand_in.Printed("camera: video end");
+            }
+            AppDomain.CurrentDomain.UnhandledException -= handler;
+            Assert.Null(unhandled);
+        }
+
+        [Fact]
         public void Battery_picture_follows_the_reading_at_its_bounds()
         {
             Environment.CurrentDirectory = StandIn.Folder;

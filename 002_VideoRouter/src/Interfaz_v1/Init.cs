@@ -305,7 +305,7 @@ namespace Interfaz_v1
             {
                 Label l = o as Label;
 
-                if (InvokeRequired == true)
+                if (InvokeRequired == true && IsHandleCreated)
                 {
                     SetPropCallback mydelegadofunction = new SetPropCallback(set_prop);
                     object[] myparameters = new object[3] { l, property_name, value };
@@ -324,7 +324,7 @@ namespace Interfaz_v1
             {
                 PictureBox p = o as PictureBox;
 
-                if (InvokeRequired == true)
+                if (InvokeRequired == true && IsHandleCreated)
                 {
                     SetPropCallback mydelegadofunction = new SetPropCallback(set_prop);
                     object[] myparameters = new object[3] { p, property_name, value };

@@ -89,7 +89,7 @@ namespace ZalroTor
 
         private UdpClient udp_broadcast;
 
-        private IPEndPoint Ip_Broadcast_Send = new IPEndPoint(IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["Ip_Broadcast_Send"]), Broadcast_send_port);
+        private IPEndPoint Ip_Broadcast_Send = new IPEndPoint(IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["Ip_Broadcast_Send"] ?? IPAddress.Broadcast.ToString()), Broadcast_send_port);
         private IPEndPoint Ip_Broadcast_Receive = new IPEndPoint(IPAddress.Any, Broadcast_receive_port);
 
         private IPAddress Ip;
