@@ -28,6 +28,17 @@ namespace Interfaz_v1.Tests
             }
         }
 
+        /// <summary>
+        /// Shows the main window, clicks Start and gives back Loading.
+        /// </summary>
+        private static Form Start(Principal principal)
+        {
+            principal.Show();
+            Pump(500);
+            Field<Button>(principal, "Start_button").PerformClick();
+            return Field<Form>(principal, "LoadForm");
+        }
+
         [Fact]
         public void Gaze_on_a_direction_panel_turns_it_red_and_gaze_leaving_turns_it_green()
         {
@@ -57,11 +68,7 @@ namespace Interfaz_v1.Tests
             Environment.CurrentDirectory = StandIn.Folder;
             using (Principal principal = new Principal())
             {
-                principal.Show();
-                Pump(500);
-                Field<Button>(principal, "Start_button").PerformClick();
-
-                Form loading = Field<Form>(principal, "LoadForm");
+                Form loading = Start(principal);
                 Label wifly = Field<Label>(loading, "wifly_connect_label");
                 Label camera = Field<Label>(loading, "cam_connect_label");
                 for (int i = 0; i < 150 && camera.Text != "Camera... No Founded"; i++)
@@ -87,11 +94,7 @@ namespace Interfaz_v1.Tests
             using (StandIn stand_in = new StandIn("NorvenixCamera.exe", "admin 1234 frame1.jpg"))
             using (Principal principal = new Principal())
             {
-                principal.Show();
-                Pump(500);
-                Field<Button>(principal, "Start_button").PerformClick();
-
-                Form loading = Field<Form>(principal, "LoadForm");
+                Form loading = Start(principal);
                 Label wifly = Field<Label>(loading, "wifly_connect_label");
                 Label camera = Field<Label>(loading, "cam_connect_label");
                 PictureBox video = Field<PictureBox>(principal, "Video_box");
