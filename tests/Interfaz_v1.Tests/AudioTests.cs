@@ -127,6 +127,9 @@ namespace Interfaz_v1.Tests
                     List<byte[]> frames = new List<byte[]>();
                     camera.NewAudioInFrame += e => { lock (frames) frames.Add(e.frame); };
 
+                    // Listening again after a Close
+                    sound.Init();
+                    sound.Close();
                     sound.Init();
                     sound.Play_Start(camera);
                     camera.AudioIn_Init();
@@ -169,6 +172,10 @@ namespace Interfaz_v1.Tests
                 Sound sound = new Sound();
                 try
                 {
+                    // Talking again after a Close
+                    sound.Init();
+                    sound.Close();
+                    sound.Init();
                     camera.AudioOut_Init(sound);
                     camera.Str_Init(camera.Id);
                     try

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Interfaz_v1.Class.Comunication;
 using Xunit;
@@ -38,7 +40,7 @@ namespace Interfaz_v1.Tests
         }
 
         [Fact]
-        public void No_car_is_not_found()
+        public void No_car_is_not_found_and_the_search_lets_go_of_its_port()
         {
             Wifly wifly = new Wifly();
             List<bool> found = new List<bool>();
@@ -48,6 +50,8 @@ namespace Interfaz_v1.Tests
 
             Assert.Equal(new[] { false }, found);
             Assert.False(wifly.IsFounded);
+            using (Socket port = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+                port.Bind(new IPEndPoint(IPAddress.Any, 10000));
         }
     }
 }

@@ -71,9 +71,18 @@ namespace Interfaz_v1.Tests
                 Form loading = Start(principal);
                 Label wifly = Field<Label>(loading, "wifly_connect_label");
                 Label camera = Field<Label>(loading, "cam_connect_label");
+                int searches = 0;
+                principal.Car.FoundEvent += e => Interlocked.Increment(ref searches);
+
+                // Loading loses the focus and gets it back while it searches: one search all the same
+                Pump(300);
+                principal.Activate();
+                Pump(300);
+                loading.Activate();
                 for (int i = 0; i < 150 && camera.Text != "Camera... No Founded"; i++)
                     Pump(100);
 
+                Assert.Equal(1, searches);
                 Assert.Equal("Wifly... No Connected", wifly.Text);
                 Assert.Equal("Camera... No Founded", camera.Text);
                 // Shown from the UI thread, whose messages paint it

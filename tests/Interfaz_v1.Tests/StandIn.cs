@@ -60,6 +60,14 @@ namespace Interfaz_v1.Tests
             }
         }
 
+        /// <summary>
+        /// Stops the stand-in where it is, as a device that hangs: its sockets stay open and nothing answers.
+        /// </summary>
+        public void Freeze()
+        {
+            Process.Start("kill", "-STOP " + process.Id).WaitForExit();
+        }
+
         public void Dispose()
         {
             if (!process.HasExited)

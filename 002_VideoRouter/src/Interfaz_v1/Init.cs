@@ -179,6 +179,9 @@ namespace Interfaz_v1
 
         void Init_Activated(object sender, EventArgs e)
         {
+            // La busqueda empieza una sola vez, no en cada activacion
+            this.Activated -= new EventHandler(Init_Activated);
+
             wifly_connect_label.Text = wifly_text + "Connecting";
                        
             wifly_box.Location = new System.Drawing.Point(Convert.ToInt32(wifly_connect_label.Width * 1.15), y_wifi_label);

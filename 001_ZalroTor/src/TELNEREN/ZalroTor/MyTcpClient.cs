@@ -169,10 +169,10 @@ namespace ZalroTor
             byte[] temp;
 
             temp = Encoding.ASCII.GetBytes(user);
-            temp = temp.Concat(new Byte[13 - temp.Length]).ToArray<byte>();
+            temp = temp.Concat(new Byte[13]).Take(13).ToArray<byte>();
 
             Byte[] aux = Encoding.ASCII.GetBytes(pass);
-            aux = aux.Concat(new Byte[13 - aux.Length]).ToArray<byte>();
+            aux = aux.Concat(new Byte[13]).Take(13).ToArray<byte>();
 
             temp = temp.Concat(aux).ToArray<byte>();
 
@@ -263,8 +263,6 @@ namespace ZalroTor
 
         public byte[] Op_Keep_Alive()
         {
-            index = 99;
-
             string header = "MO_O";
             byte[] op = new byte[2] { 255, 00 };
             byte[] text = new byte[0];
@@ -461,8 +459,6 @@ namespace ZalroTor
 
         private byte[] Vi_Talk_data(byte[] text)
         {
-            index = 99;
-
             string header = "MO_V";
             byte[] op = new byte[2] { 03, 00 };
 
@@ -492,9 +488,8 @@ namespace ZalroTor
 
                 udp_broadcast.Send(packet, packet.Length, Ip_Broadcast_Send);
 
-                buf = udp_broadcast.Receive(ref Ip_Broadcast_Receive);
-
-                udp_broadcast.Close();
+                IPEndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
+                buf = udp_broadcast.Receive(ref Remote);
 
                 data_save(buf);
 
@@ -506,6 +501,8 @@ namespace ZalroTor
             }
             finally
             {
+                if (udp_broadcast != null)
+                    udp_broadcast.Close();
                 OnFoundEvent(new BoolEventArgs(IsFounded));
             }
         }
@@ -595,7 +592,7 @@ namespace ZalroTor
                 NetworkStream stream = state.Client.GetStream();
                 stream.EndWrite(result);
                 //Login&Verify 資料讀取後，開啟等待接收數據通道，接收數據
-                if (index != 99)
+                if (state.Wait && index != 99)
                 {
                     BeginRead(state.Client, true);
                     writeDone.Set();
@@ -605,6 +602,8 @@ namespace ZalroTor
             }
             catch (Exception)
             {
+                if (((NetworkState)result.AsyncState).Wait)
+                    writeDone.Set();
             }
         }
 
@@ -636,8 +635,8 @@ namespace ZalroTor
                 TcpClient Client = (TcpClient)result.AsyncState;
                 NetworkStream stream = Client.GetStream();
 
-                stream.EndRead(result);
-                read_bool = Read_oprt_protocol(buffer_oprt);
+                //0 bytes: the camera closed the connection
+                read_bool = stream.EndRead(result) == 0 || Read_oprt_protocol(buffer_oprt);
                 if (read_bool)
                 {
                     readDone.Set();
@@ -649,6 +648,7 @@ namespace ZalroTor
             }
             catch (Exception)
             {
+                readDone.Set();
             }
         }
 
@@ -737,6 +737,8 @@ namespace ZalroTor
                 NetworkStream stream = Client.GetStream();
 
                 size = stream.EndRead(result);
+                if (size == 0)
+                    return;
 
                 int offset = 0;
 
@@ -837,7 +839,6 @@ namespace ZalroTor
                     else
                     {
                         header = "Unkown";
-                        next = false;
                     }
                 }
             }

@@ -59,6 +59,17 @@ namespace ZalroTor
         /// </summary>
         public void Init()
         {
+            //Close ends the queues: made again here
+            if (Decode_Queue == null)
+            {
+                Decode_Queue = new buffer_queue(160, 16000, true);
+            }
+
+            if (Encode_Queue == null)
+            {
+                Encode_Queue = new buffer_queue(640, 64000, false);
+            }
+
             if (bufferedWaveProvider == null)
             {
                 bufferedWaveProvider = new BufferedWaveProvider(DecodedFormat);

@@ -203,7 +203,7 @@ namespace Interfaz_v1.Class.Camera
 
             try
             {
-                content = File.ReadAllText("Setup\\Setup_information.txt", Encoding.ASCII);
+                content = File.ReadAllText("Setup\\Setup_information.txt", Encoding.ASCII).Replace("\r\n", "\n") + "\n";
 
                 int index = content.IndexOf("Admin_User: ");
                 int index2 = content.IndexOf(" ", index);

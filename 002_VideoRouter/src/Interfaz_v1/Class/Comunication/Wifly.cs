@@ -71,17 +71,17 @@ namespace Interfaz_v1.Class.Comunication
 
         public void Search()
         {
+            UdpClient cliente_broadcast_udp = null;
+
             try
             {
-                UdpClient cliente_broadcast_udp = new UdpClient(Broadcast_port);
+                cliente_broadcast_udp = new UdpClient(Broadcast_port);
 
                 cliente_broadcast_udp.Client.ReceiveTimeout = 5000;
 
                 IPEndPoint Remote_ip = new IPEndPoint(IPAddress.Any, Broadcast_port);
 
                 byte[] data = cliente_broadcast_udp.Receive(ref Remote_ip);
-
-                cliente_broadcast_udp.Close();
 
                 Wifly_ip   = Remote_ip.Address;
                 Wifly_port = Remote_ip.Port;
@@ -93,6 +93,8 @@ namespace Interfaz_v1.Class.Comunication
             }
             finally
             {
+                if (cliente_broadcast_udp != null)
+                    cliente_broadcast_udp.Close();
                 OnFoundEvent(new BoolEventArgs(IsFounded));
             }
         }
