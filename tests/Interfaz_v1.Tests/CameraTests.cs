@@ -150,8 +150,9 @@ namespace Interfaz_v1.Tests
                 bool done = false;
                 Task.Run(() => { while (!Volatile.Read(ref done)) { camera.Send_alive(null, null); Thread.Sleep(2); } });
                 Task commands = Task.Run(() => { for (int i = 0; i < 100; i++) { camera.AudioIn_Init(); camera.AudioIn_Stop(); } });
-                Assert.True(commands.Wait(20000));
+                bool returned = commands.Wait(20000);
                 Volatile.Write(ref done, true);
+                Assert.True(returned);
                 camera.Oprt_Close();
             }
         }

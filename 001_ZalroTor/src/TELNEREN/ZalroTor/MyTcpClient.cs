@@ -488,8 +488,8 @@ namespace ZalroTor
 
                 udp_broadcast.Send(packet, packet.Length, Ip_Broadcast_Send);
 
-                IPEndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
-                buf = udp_broadcast.Receive(ref Remote);
+                IPEndPoint Remote_ip = new IPEndPoint(IPAddress.Any, 0);
+                buf = udp_broadcast.Receive(ref Remote_ip);
 
                 data_save(buf);
 
@@ -1089,6 +1089,7 @@ namespace ZalroTor
                 StrClient.Close();
                 IsStreaming = false;
                 isId = false;
+                total = 0;
                 if (StrClient != null)
                     StrClient = null;
             }
