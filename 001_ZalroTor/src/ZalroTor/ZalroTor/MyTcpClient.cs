@@ -140,11 +140,10 @@ namespace ZalroTor
 
             Packet = Packet.Concat(op).ToArray<byte>();
 
-            Byte[] aux1;
             Byte[] aux2 = { Convert.ToByte(text.Length), 0, 0, 0 };
             Byte[] aux3 = new Byte[4];
 
-            Packet = Packet.Concat(aux1 = new Byte[9]).ToArray<byte>();
+            Packet = Packet.Concat(new Byte[9]).ToArray<byte>();
             Packet = Packet.Concat(aux2).ToArray<byte>();
             Packet = Packet.Concat(aux3).ToArray<byte>();
 

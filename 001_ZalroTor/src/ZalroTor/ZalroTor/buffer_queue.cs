@@ -134,8 +134,8 @@ namespace ZalroTor
             {
                 if (IsAny)
                 {
-                    byte[] img = Code.Code(dequeue(), min_frame);
-                    OnCode_Update(new NewAudioFrameEventArgs(img));
+                    byte[] frame = Code.Code(dequeue(), min_frame);
+                    OnCode_Update(new NewAudioFrameEventArgs(frame));
                 }
             }
         }
