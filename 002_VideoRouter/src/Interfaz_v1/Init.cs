@@ -20,7 +20,7 @@ namespace Interfaz_v1
         Label wifly_connect_label;
         Label cam_connect_label;
 
-        System.Drawing.Image progress_gift;
+        System.Drawing.Image progress_gif;
         System.Drawing.Image error_icon;
         System.Drawing.Image check_icon;
 
@@ -52,7 +52,7 @@ namespace Interfaz_v1
         public Init(Principal p,System.Drawing.Size s)
         {
             size = s;
-            progress_gift = System.Drawing.Image.FromFile("Images/circle_bar_progress.gif");
+            progress_gif = System.Drawing.Image.FromFile("Images/circle_bar_progress.gif");
             error_icon = System.Drawing.Image.FromFile("Images/red.png");
             check_icon = System.Drawing.Image.FromFile("Images/green.png");
             first_form = p;
@@ -109,13 +109,13 @@ namespace Interfaz_v1
             wifly_box.SizeMode = PictureBoxSizeMode.StretchImage;
             wifly_box.BackColor = System.Drawing.Color.Transparent;
             wifly_box.Location = new System.Drawing.Point(0, 0);            
-            wifly_box.Image = progress_gift;
+            wifly_box.Image = progress_gif;
 
             cam_box.Name = "cam_box";
             cam_box.SizeMode = PictureBoxSizeMode.StretchImage;
             cam_box.BackColor = System.Drawing.Color.Transparent;
             cam_box.Location = new System.Drawing.Point(0, 0);
-            cam_box.Image = progress_gift;
+            cam_box.Image = progress_gif;
 
             cam_box.Visible = false;           
 

@@ -77,7 +77,7 @@ namespace Interfaz_v1
             base.Dispose(disposing);
         }
 
-        #region {Windows Form Designer} generated code
+        #region Windows Form Designer generated code
 
         /// <summary>
         /// Required method for Designer support - do not modify

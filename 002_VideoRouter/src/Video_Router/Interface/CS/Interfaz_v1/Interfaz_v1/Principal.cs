@@ -436,7 +436,7 @@ namespace Interfaz_v1
         void Car_BatteryResponseEvent(BatteryEventArgs e)
         {
             int data = Convert.ToInt32(e.val);
-            Double data_Dos = (Double)data * (5.0/1024.0);
+            Double data_Dos = data * (5.0/1024.0);
 
 
             if(data_Dos >= bat_good)
